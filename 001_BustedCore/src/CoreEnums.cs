@@ -1,0 +1,43 @@
+namespace Busted.Core;
+
+/// <summary>How strongly a domain is classified.</summary>
+public enum Tier : byte
+{
+    /// <summary>
+    /// Roastable and Corroborating are sinkholed by ShieldPolicy.Decide.
+    /// </summary>
+    Roastable,
+    Corroborating,
+    /// <summary>
+    /// Test names always pass while the shield is on.
+    /// </summary>
+    Test,
+    /// <summary>
+    /// RelaySignal gets no tier-specific action in the decision table.
+    /// </summary>
+    RelaySignal,
+}
+
+/// <summary>Why a mark was annotated.</summary>
+public enum MarkNote
+{
+    None,
+    Asleep,
+    ShuttingDown,
+    Updating,
+    Off,
+}
+
+/// <summary>What kind of stretch of time a period is.</summary>
+public enum StretchKind
+{
+    Protected,
+    UnprotectedIdle,
+    UnprotectedInUse,
+    Asleep,
+    PoweredOff,
+    Starting,
+    Updating,
+    UnexplainedAwake,
+    AwakeIdle,
+}
