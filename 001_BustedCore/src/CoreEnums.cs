@@ -27,17 +27,3 @@ public enum MarkNote
     Updating,
     Off,
 }
-
-/// <summary>What kind of stretch of time a period is.</summary>
-public enum StretchKind
-{
-    Protected,
-    UnprotectedIdle,
-    UnprotectedInUse,
-    Asleep,
-    PoweredOff,
-    Starting,
-    Updating,
-    UnexplainedAwake,
-    AwakeIdle,
-}

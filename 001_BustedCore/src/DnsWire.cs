@@ -183,6 +183,14 @@ public static partial class DnsReplyBuilder
     }
 
     /// <summary>
+    /// True when a reply can be built for the datagram: a whole header, QR clear, exactly
+    /// one question, and a question that QuestionEnd reads.
+    /// </summary>
+    public static bool CanAnswer(ReadOnlySpan<byte> query) =>
+        query.Length >= 12 && (query[2] & 0x80) == 0 && BigEndian.U16(query, 4) == 1
+        && QuestionEnd(query) is not null;
+
+    /// <summary>
     /// Offset just past the QTYPE/QCLASS of the first question, or null when the
     /// question does not parse.
     /// </summary>

@@ -38,8 +38,8 @@ public sealed class DnsEngine
         // enabled, so a shield decision always takes precedence over a guard decision.
         var guardAction = shieldAction is ShieldAction.Pass && context.Guards
             ? BypassGuards.Decide(question.Name, question.QType, question.QClass)
-            : GuardAction.None;
-        var blocks = shieldAction is not ShieldAction.Pass || guardAction != GuardAction.None;
+            : GuardAction.Pass;
+        var blocks = shieldAction is not ShieldAction.Pass || guardAction != GuardAction.Pass;
         var canAnswer = blocks && DnsReplyBuilder.CanAnswer(query);
         // Safe search never counts as answered here, so a safe-searched query is still inspected
         // as an unblocked lookup and can record visits.

@@ -101,7 +101,7 @@ public static class GapClassifier
             var runsFrom = a.At;
             // Awake time before a shutdown is counted only if the earlier mark did not already say
             // the device was going off, and only if it exceeds Tolerance.
-            if (off is { } offAt && a.Note is not (MarkNote.Off or MarkNote.Unplugged) && offAt - a.At > rules.Tolerance)
+            if (off is { } offAt && a.Note is not (MarkNote.Off or MarkNote.ShuttingDown) && offAt - a.At > rules.Tolerance)
             {
                 result.AddRange(Awake(a.At, offAt, a.Note, evidence, rules));
                 runsFrom = offAt;
@@ -110,10 +110,10 @@ public static class GapClassifier
             if (boot > runsFrom)
             {
                 // An update may take UpdateGrace plus StartupGrace, 1500 seconds by default, from
-                // the last mark to the boot before the wait counts as plain Offline.
+                // the last mark to the boot before the wait counts as plain PoweredOff.
                 var kind = a.Note == MarkNote.Updating && boot - a.At <= rules.UpdateGrace + rules.StartupGrace
                     ? StretchKind.AwaitingBoot
-                    : StretchKind.Offline;
+                    : StretchKind.PoweredOff;
                 result.Add(new Stretch(runsFrom, boot, kind));
             }
 

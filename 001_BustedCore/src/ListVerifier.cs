@@ -83,8 +83,8 @@ public static class ListVerifier
 
     private static readonly (string Domain, Tier Tier)[] BuiltInEntries =
     [
-        ("mask.icloud.com", Tier.Mandatory),
-        ("mask-h2.icloud.com", Tier.Mandatory),
+        ("mask.icloud.com", Tier.RelaySignal),
+        ("mask-h2.icloud.com", Tier.RelaySignal),
     ];
 
     // The list must be the one the certificate signs, newer than what is in

@@ -22,6 +22,8 @@ public enum StretchKind
     Updating,
     UnexplainedAwake,
     AwakeIdle,
+    AwaitingBoot,
+    Mixed,
 }
 
 /// <summary>Stable wire names for stretch kinds, shared across bindings.</summary>
@@ -42,6 +44,8 @@ public static class StretchKinds
         StretchKind.Updating => "updating",
         StretchKind.UnexplainedAwake => "unexplained_awake",
         StretchKind.AwakeIdle => "awake_idle",
+        StretchKind.AwaitingBoot => "awaiting_boot",
+        StretchKind.Mixed => "mixed",
         _ => "unknown",
     };
 }

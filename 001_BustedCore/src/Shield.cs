@@ -115,7 +115,7 @@ public static class ShieldReplies
         // SOA fields in order: serial, refresh, retry, expire, then minimum, which is the
         // negative-cache TTL (10s here).
         foreach (uint v in new uint[] { 1, 3600, 600, 86400, ShieldPolicy.Ttl })
-            Be.Add32(rdata, v);
+            BigEndian.Add32(rdata, v);
         // Type 6 is SOA.
         return new DnsRecord(owner, 6, ShieldPolicy.Ttl, rdata.ToArray());
     }
