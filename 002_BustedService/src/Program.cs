@@ -27,3 +27,56 @@ public interface IEngineHost
     /// </summary>
     EngineResult Decide(byte[] query, bool overTcp);
 }
+
+/// <summary>The start: <c>Busted service [--test]</c> runs the service.</summary>
+public static class Program
+{
+    public static async Task<int> Main(string[] args)
+    {
+        switch (args.FirstOrDefault())
+        {
+            case "service":
+                await BuildHost(args.Contains("--test")).RunAsync();
+                return 0;
+            default:
+                Console.Error.WriteLine("Usage: Busted service [--test]");
+                return 2;
+        }
+    }
+
+    internal static IHost BuildHost(bool test)
+    {
+        var builder = Host.CreateApplicationBuilder();
+        // Started by the service manager: its power, session and shutdown notes reach ServiceEvents.
+        if (Microsoft.Extensions.Hosting.WindowsServices.WindowsServiceHelpers.IsWindowsService())
+        {
+            builder.Services.AddWindowsService(o => o.ServiceName = Installer.ServiceName);
+            builder.Services.AddSingleton<IHostLifetime, BustedLifetime>();
+            builder.Services.Configure<EventLogSettings>(s => s.SourceName = Installer.ServiceName);
+        }
+        Register(builder.Services, test);
+        return builder.Build();
+    }
+
+    internal static void Register(IServiceCollection services, bool test)
+    {
+        services.AddSingleton<ServiceEvents>();
+        services.AddSingleton(new RunMode(test));
+        services.AddSingleton<ResolverOptions>();
+        services.AddSingleton(_ => BackendConfig.Load());
+        services.AddSingleton<EngineHost>();
+        services.AddSingleton<IEngineHost>(p => p.GetRequiredService<EngineHost>());
+        services.AddSingleton<SessionGate>();
+        services.AddSingleton<Reporter>();
+        services.AddSingleton<NetworkGuard>();
+        services.AddSingleton<WfpGuard>();
+        services.AddSingleton<BrowserLock>();
+        // One resolver, hosted too: GuardService waits until it listens.
+        services.AddSingleton<Resolver>();
+        services.AddHostedService(p => p.GetRequiredService<Resolver>());
+        services.AddHostedService<GuardService>();
+        services.AddHostedService<ReporterService>();
+        services.AddHostedService<ControlServer>();
+        services.AddHostedService<Updater>();
+    }
+}

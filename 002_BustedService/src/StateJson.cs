@@ -1,4 +1,4 @@
-using NetworkGuard;
+using static Busted.Service.NetworkGuard;
 using System.Text.Json.Serialization;
 
 namespace Busted.Service
