@@ -90,10 +90,10 @@ public static partial class Native
     private static partial bool DnsFlushResolverCache();
 
     [LibraryImport("advapi32.dll", SetLastError = true, StringMarshalling = StringMarshalling.Utf16)]
-    private static partial nint OpenSCManagerW(string? machine, string? database, uint access);
+    internal static partial nint OpenSCManagerW(string? machine, string? database, uint access);
 
     [LibraryImport("advapi32.dll", SetLastError = true, StringMarshalling = StringMarshalling.Utf16)]
-    private static partial nint OpenServiceW(nint manager, string name, uint access);
+    internal static partial nint OpenServiceW(nint manager, string name, uint access);
 
     [LibraryImport("advapi32.dll", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
@@ -101,5 +101,5 @@ public static partial class Native
 
     [LibraryImport("advapi32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
-    private static partial bool CloseServiceHandle(nint handle);
+    internal static partial bool CloseServiceHandle(nint handle);
 }

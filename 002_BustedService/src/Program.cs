@@ -28,18 +28,36 @@ public interface IEngineHost
     EngineResult Decide(byte[] query, bool overTcp);
 }
 
-/// <summary>The start: <c>Busted service [--test]</c> runs the service.</summary>
+/// <summary>The start: <c>Busted service [--test]</c> runs the service; <c>setup-install</c> and
+/// <c>uninstall</c> are the installer's verbs; no argument opens the window, <c>--hidden</c> on the tray.</summary>
 public static class Program
 {
-    public static async Task<int> Main(string[] args)
+    [STAThread]
+    public static int Main(string[] args)
     {
         switch (args.FirstOrDefault())
         {
             case "service":
-                await BuildHost(args.Contains("--test")).RunAsync();
+                BuildHost(args.Contains("--test")).Run();
                 return 0;
+            case "setup-install":
+                return Installer.SetupInstall();
+            case "uninstall":
+                return Installer.Uninstall();
+#if WINDOWS
+            case null or "--hidden":
+                // One window per user: a second start shows the first one.
+                using (var show = new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\Busted.Show", out var first))
+                {
+                    if (!first) { show.Set(); return 0; }
+                    System.Windows.Forms.Application.EnableVisualStyles();
+                    System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+                    System.Windows.Forms.Application.Run(new MainForm(args.Contains("--hidden"), show));
+                }
+                return 0;
+#endif
             default:
-                Console.Error.WriteLine("Usage: Busted service [--test]");
+                Console.Error.WriteLine("Usage: Busted [--hidden] | service [--test] | setup-install | uninstall");
                 return 2;
         }
     }
