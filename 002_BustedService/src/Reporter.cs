@@ -182,6 +182,11 @@ public sealed class Reporter
             _checkinFailed = true;
             _log.LogWarning("Couldn't reach the server: {Error}", e.Message);
         }
+        // The next round tries again: nothing here may end the hosted loop.
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException)
+        {
+            _log.LogError("Report round failed: {Error}", e.Message);
+        }
         finally { _sending.Release(); }
     }
 

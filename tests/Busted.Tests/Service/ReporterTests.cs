@@ -27,6 +27,8 @@ public class ReporterTests
         await Start(rig);
         var reporter = rig.Get<Reporter>();
         var engine = rig.Get<EngineHost>();
+        // Not linked: no visit counts.
+        engine.Decide(Potl.Query("xvideos.com"), false);
         var device = await rig.Link("Sam");
         var status = reporter.Status(15, "backend");
         Assert.Equal(("Sam", device, false), (status.OwnerName, status.DeviceId, status.ShieldOn));
