@@ -57,7 +57,7 @@ public sealed class BrowserLock
             policy.SetValue(name, value, kind);
         }
         // Saved even when nothing had to change, so On says the lock is applied.
-        Save(saved);
+        if (!File.Exists(SavedPath)) Save(saved);
     }
 
     private static void Unlock()

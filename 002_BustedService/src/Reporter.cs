@@ -443,12 +443,13 @@ public sealed class Reporter
         var stretches = GapClassifier.Reportable(GapClassifier.Classify(marks, Evidence(Now - DiaryDays * 86400)));
         lock (_lock)
         {
+            var reported = _state.GapsReportedTo;
             foreach (var gap in stretches.Where(s => s.Start >= _state.GapsReportedTo))
             {
                 Queue(new PendingEvent("gap", gap.Start, gap.End, gap.Kind.Name()));
                 _state.GapsReportedTo = gap.End;
             }
-            Write("reporter.json", _state, ServiceJson.Default.ReporterState);
+            if (_state.GapsReportedTo != reported) Write("reporter.json", _state, ServiceJson.Default.ReporterState);
         }
     }
 
