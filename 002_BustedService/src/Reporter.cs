@@ -313,9 +313,8 @@ public sealed class Reporter
     /// <summary>The last mark: the PC shutting down, an update waiting to install, or the service stopped.</summary>
     public Task Stopping(bool pcShuttingDown)
     {
-        var update = Path.Combine(Store.Dir, "update");
         Note(pcShuttingDown ? MarkNote.ShuttingDown
-            : Directory.Exists(update) && Directory.EnumerateFiles(update, "*.exe").Any() ? MarkNote.Updating
+            : Directory.Exists(Updater.UpdateDir) && Directory.EnumerateFiles(Updater.UpdateDir, "*.exe").Any() ? MarkNote.Updating
             : MarkNote.Off);
         return Task.CompletedTask;
     }

@@ -17,7 +17,7 @@ public sealed class Updater(BackendConfig config, ILogger<Updater> log) : Backgr
 {
     public const string ManifestUrl = "https://updates.example/download/windows/manifest.json";
     private const long MaxSize = 400L * 1024 * 1024;
-    private static string UpdateDir => Path.Combine(Store.Dir, "update");
+    internal static string UpdateDir => Path.Combine(Store.Dir, "update");
 
     // Ed25519 public keys whose manifest signatures are accepted.
     public static readonly string[] PublicKeys = ["RHr+Xv3pPLA4/JwU+GQsS8ymJvOG1+HVZFfgtjUM7gM="];
