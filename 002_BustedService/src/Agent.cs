@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -98,14 +99,20 @@ public sealed class Agent
         if (_saved is not { } s) return false;
         // Each report is sent to the URL and key handed over with the agent key, never to
         // backend.json, and with CountAlways off.
-        var backend = new BackendApi(new BackendConfig(new Uri(s.Url), s.ApiKey, false));
-        var (status, _) = await backend.Call("computer_event", new JsonObject
+        using var backend = new BackendApi(new BackendConfig(new Uri(s.Url), s.ApiKey, false));
+        BackendApi.Status status;
+        try
         {
-            ["p_device"] = s.DeviceId.ToString(),
-            ["p_secret"] = s.Key,
-            ["p_event"] = what,
-            ["p_at"] = DateTimeOffset.UtcNow.ToString("O"),
-        });
+            (status, _) = await backend.Call("computer_event", new JsonObject
+            {
+                ["p_device"] = s.DeviceId.ToString(),
+                ["p_secret"] = s.Key,
+                ["p_event"] = what,
+                ["p_at"] = DateTimeOffset.UtcNow.ToString("O"),
+            });
+        }
+        // An unreachable server or a timeout is a failed send too.
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException) { return false; }
         // The server refused the key. No retrying a key that is dead.
         if (status == BackendApi.Status.Unauthorized) { Forget(); return true; }
         // Any other failure returns false, so the callers keep their state and try again on a

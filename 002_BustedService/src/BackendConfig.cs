@@ -37,7 +37,7 @@ public sealed record BackendConfig(Uri BaseUrl, string Key, bool CountAlways, st
 
 /// <summary>Calls the backend's functions, one POST each. An answer that is not JSON is a failure; a
 /// recognised refusal is <c>Unauthorized</c>; a single non-object value is unwrapped.</summary>
-public sealed class BackendApi
+public sealed class BackendApi : IDisposable
 {
     public enum Status { Ok, Unauthorized, Failed }
 
@@ -48,6 +48,8 @@ public sealed class BackendApi
     private BackendConfig _config;
 
     public BackendApi(BackendConfig config) => _config = config;
+
+    public void Dispose() => _http.Dispose();
 
     public async Task<(Status, JsonNode?)> Call(string function, JsonObject body, CancellationToken token = default)
     {
@@ -76,8 +78,8 @@ public sealed class BackendApi
             && rows.FirstOrDefault().Value is { } only && only is not JsonObject)
             return (Status.Ok, only);
 
-        // Any other object counts as Ok even on an error status. Arrays, plain values and a null
-        // body fail.
-        return json is JsonObject ? (Status.Ok, json) : (Status.Failed, null);
+        // Any other object counts as Ok on a success status. An error status, arrays, plain values
+        // and a null body fail.
+        return response.IsSuccessStatusCode && json is JsonObject ? (Status.Ok, json) : (Status.Failed, null);
     }
 }

@@ -15,6 +15,10 @@ public sealed class GuardService(
     ResolverOptions options,
     ILogger<GuardService> log) : BackgroundService
 {
+    // The timer's and the network change's Apply run one at a time, and none after stopping.
+    private readonly Lock _lock = new();
+    private bool _stopped;
+
     protected override async Task ExecuteAsync(CancellationToken stop)
     {
         // Wait for the local resolver before repointing the PC, so lookups aren't sent to a
@@ -49,6 +53,8 @@ public sealed class GuardService(
 
     private void Apply(string? why = null)
     {
+        using Lock.Scope _ = _lock.EnterScope();
+        if (_stopped) return;
         try
         {
             guard.Apply();
@@ -72,6 +78,9 @@ public sealed class GuardService(
     /// the restore itself isn't filtered.</summary>
     public override async Task StopAsync(CancellationToken cancellationToken)
     {
+        // A tick or network change from now on finds the service stopped, so it can't point the
+        // PC back at Busted after the restore.
+        using (_lock.EnterScope()) _stopped = true;
         // Disabled before Restore so the restored settings' traffic isn't blocked; a failed
         // restore is logged and stopping continues.
         block.Disable();

@@ -223,8 +223,9 @@ public sealed class MainForm : WinForms.Form
         // The error comes only from a command's reply whose "ok" is not true. Timer and status
         // refreshes pass no reply, so they clear any earlier error.
         var failed = reply != null && reply["ok"]?.GetValue<bool>() != true ? reply["error"]?.GetValue<string>() : null;
-        // This check runs after the error is taken from the reply, so a command reply that arrives
-        // during a refresh is dropped, error included.
+        // A command's reply waits for a refresh in flight, so its error is painted after that
+        // older answer and not dropped.
+        while (reply != null && _refreshing) await Task.Delay(50);
         if (_refreshing) return; // a newer answer is already on its way
         _refreshing = true;
         JsonObject? answer;

@@ -91,6 +91,7 @@ public sealed class NetworkGuard
         using Lock.Scope _ = _lock.EnterScope();
 
         var state = Load();
+        var failed = new List<AdapterState>();
         // With no state file there is nothing to put back, but the policy entry is still removed.
         foreach (var saved in state?.Adapters ?? [])
         {
@@ -104,8 +105,10 @@ public sealed class NetworkGuard
             }
             catch (Exception ex)
             {
-                // Keep going: a removed adapter shouldn't block the rest of the restore.
+                // Keep going: a removed adapter shouldn't block the rest of the restore. Its
+                // originals stay on disk for a later restore.
                 _log.LogWarning("Couldn't restore {Adapter}: {Error}", saved.Name, ex.Message);
+                failed.Add(saved);
             }
         }
 
@@ -118,10 +121,10 @@ public sealed class NetworkGuard
 
         try
         {
-            // The state file goes only after restoring; a failed delete leaves it, and a later
-            // Apply then reuses the recorded originals rather than the current, Busted-pointed
-            // servers.
-            File.Delete(StatePath);
+            // The state file goes only after restoring, and keeps the adapters that weren't put
+            // back; a failed delete leaves it, and a later Apply then reuses the recorded
+            // originals rather than the current, Busted-pointed servers.
+            if (failed.Count == 0) File.Delete(StatePath); else Save(new SavedState(failed));
         }
         catch (IOException)
         {

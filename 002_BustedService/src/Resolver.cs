@@ -48,7 +48,8 @@ public sealed class Resolver : BackgroundService
                 var ep = new IPEndPoint(addr, 53);
                 var udp = new UdpClient(ep);
                 var tcp = new TcpListener(ep);
-                tcp.Start();
+                // A TCP port that is taken releases the UDP socket bound above.
+                try { tcp.Start(); } catch (SocketException) { udp.Dispose(); throw; }
                 _udp.Add(udp);
                 _tcp.Add(tcp);
                 log.LogInformation(
@@ -62,6 +63,13 @@ public sealed class Resolver : BackgroundService
                 log.LogWarning("IPv6 listener unavailable ({Error}); IPv6 lookups are left alone", e.Message);
                 // Cleared so the options no longer name an IPv6 listener that is not running.
                 options.ListenV6 = null;
+            }
+            catch (SocketException e)
+            {
+                // Without the IPv4 listener there is no resolver: Ready fails with it rather
+                // than never completing.
+                _ready.TrySetException(e);
+                throw;
             }
 
         // Set after every bind attempt, including a failed IPv6 one, so Ready never waits on IPv6.

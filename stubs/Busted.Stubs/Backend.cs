@@ -35,7 +35,7 @@ public sealed class Backend
             var answer = backend.Function(name, body);
             return answer is null
                 ? Results.Json(new JsonObject { ["message"] = "Unauthorized" }, statusCode: 401)
-                : Results.Json(answer);
+                : Results.Json(answer, statusCode: answer["message"] is null ? 200 : 404);
         });
         app.MapPost("/phone/{action}", async (string action, HttpRequest request) =>
         {

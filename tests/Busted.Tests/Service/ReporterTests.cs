@@ -95,7 +95,7 @@ public class ReporterTests
         await using var rig = new Rig();
         var reporter = rig.Get<Reporter>();
         var device = await rig.Link();
-        Assert.True(reporter.Status(0, "").AgentKeyWaiting);
+        await Rig.Until(() => reporter.Status(0, "").AgentKeyWaiting);
         Assert.Equal((string)rig.Computer(device)["agentKey"]!, reporter.AgentKey());
         reporter.AgentKeyStored();
         await Rig.Until(() => (bool)rig.Computer(device)["agentKeyStored"]!);

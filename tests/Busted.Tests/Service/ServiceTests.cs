@@ -22,6 +22,7 @@ public class ServiceTests
         var body = new JsonObject { ["p_device"] = device, ["p_secret"] = (string)JsonNode.Parse(secret)!["secret"]!, ["p_hits"] = new JsonArray() };
         var (status, answer) = await new BackendApi(config).Call("computer_hits", body);
         Assert.Equal((BackendApi.Status.Ok, 0), (status, (int)answer!));
+        Assert.Equal(BackendApi.Status.Failed, (await new BackendApi(config).Call("computer_nothing", body)).Item1);
 
         body["p_secret"] = "wrong";
         Assert.Equal(BackendApi.Status.Unauthorized, (await new BackendApi(config).Call("computer_hits", body)).Item1);
@@ -80,6 +81,10 @@ public class ServiceTests
             Assert.Equal(2, Potl.Answers(safe));
             Assert.Equal(FakeUpstream.Address, Assert.Single(DnsReplyReader.Addresses(safe, 1)!).Address);
             Assert.Contains(Encoding.ASCII.GetBytes("forcesafesearch"), Split(safe));
+
+            var taken = new Resolver(options, engine, NullLogger<Resolver>.Instance);
+            await taken.StartAsync(CancellationToken.None);
+            await Assert.ThrowsAsync<SocketException>(() => taken.Ready.WaitAsync(TimeSpan.FromSeconds(5)));
         }
         finally { await resolver.StopAsync(CancellationToken.None); }
     }
