@@ -268,7 +268,7 @@ public static partial class DnsReplyBuilder
             // An empty list means the question is the root itself.
             if (len == 0) return labels;
             if ((len & 0xC0) != 0 || p + 1 + len > m.Length) return null;
-            labels.Add(Encoding.UTF8.GetString(m.Slice(p + 1, len)).ToLowerInvariant());
+            labels.Add(Encoding.Latin1.GetString(m.Slice(p + 1, len)).ToLowerInvariant());
             p += 1 + len;
         }
         return null;
@@ -310,7 +310,7 @@ public static partial class DnsReplyBuilder
                     if (i != b.Length - 1) return null;
                     break;
                 }
-                labels.Add(System.Text.Encoding.UTF8.GetString(cur.ToArray()));
+                labels.Add(System.Text.Encoding.Latin1.GetString(cur.ToArray()));
                 cur.Clear();
                 i++;
                 continue;
@@ -318,7 +318,7 @@ public static partial class DnsReplyBuilder
             cur.Add(c);
             i++;
         }
-        if (cur.Count > 0) labels.Add(System.Text.Encoding.UTF8.GetString(cur.ToArray()));
+        if (cur.Count > 0) labels.Add(System.Text.Encoding.Latin1.GetString(cur.ToArray()));
         return labels;
     }
 
@@ -343,9 +343,9 @@ public static partial class DnsReplyBuilder
         var o = new List<byte>();
         foreach (var lab in labels)
         {
-            var bytes = Encoding.UTF8.GetBytes(lab);
-            // Wire lengths count UTF-8 octets, not characters, and each label must be 1 to 63
-            // octets.
+            var bytes = Encoding.Latin1.GetBytes(lab);
+            // Each character of a label from Labels is one wire octet, and each label must be 1
+            // to 63 octets.
             if (bytes.Length == 0 || bytes.Length > 63) return null;
             o.Add((byte)bytes.Length);
             o.AddRange(bytes);

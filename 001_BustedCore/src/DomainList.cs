@@ -47,7 +47,8 @@ public sealed class DomainList
         _stringsOffset = _entriesOffset + Count * 4;
         // The file must end exactly where the string area ends: 32 header bytes, then 8 per hash,
         // 4 per entry, then the strings. With 10 entries and 50 string bytes that is 202 bytes.
-        if (d.Length != _stringsOffset + _stringsLength) throw new DomainListException("truncated");
+        // Counted in long, so a count too large for the offsets can't wrap around and pass.
+        if (d.Length != HeaderSize + Count * 12L + _stringsLength) throw new DomainListException("truncated");
     }
 
     /// <summary>Exact-name lookup.</summary>
