@@ -16,8 +16,8 @@ public static class BypassGuards
     /// <summary>Guard decision for <paramref name="name"/>; only class IN queries are matched.</summary>
     public static GuardAction Decide(string name, ushort qtype, ushort qclass)
     {
-        // Class 1 is IN; queries of any other class always pass.
-        if (qclass != 1) return GuardAction.Pass;
+        // Queries of any class other than IN always pass.
+        if (qclass != ShieldPolicy.ClassIN) return GuardAction.Pass;
         // NXDOMAIN on this canary name tells Firefox not to turn on its own DNS-over-HTTPS.
         if (name == FirefoxCanary) return GuardAction.NameError;
         // Covers the discovery name itself and any name under it, such as _dns names for a

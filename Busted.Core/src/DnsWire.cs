@@ -84,7 +84,7 @@ public sealed record DnsRecord(
     ushort Type,
     uint Ttl,
     byte[] Rdata,
-    ushort RecordClass = 1);
+    ushort RecordClass = ShieldPolicy.ClassIN);
 
 public static partial class DnsReplyBuilder
 {
@@ -395,9 +395,9 @@ public static class DnsReplyReader
             int rd = after + 10, next = rd + rdlen;
             if (next > reply.Length) return null;
 
-            // Other types, such as CNAME links, are stepped over. Type 28 needs 16 octets, any
-            // other type 4, and the class must be IN.
-            if (rtype == type && rclass == 1 && rdlen == (type == 28 ? 16 : 4))
+            // Other types, such as CNAME links, are stepped over. AAAA needs 16 octets, any other
+            // type 4, and the class must be IN.
+            if (rtype == type && rclass == ShieldPolicy.ClassIN && rdlen == (type == ShieldPolicy.TypeAAAA ? 16 : 4))
                 found.Add((ttl, reply.Slice(rd, rdlen).ToArray()));
 
             p = next;

@@ -23,8 +23,8 @@ public static class SafeSearch
     }
 
     /// <summary>Fixed addresses for forcesafesearch.google.com, served with a 60s TTL.</summary>
-    public static IReadOnlyList<DnsRecord> GoogleFallback(ushort qtype) => qtype == 28
-        ? new[] { new DnsRecord(GoogleTarget, 28, 60,
+    public static IReadOnlyList<DnsRecord> GoogleFallback(ushort qtype) => qtype == ShieldPolicy.TypeAAAA
+        ? new[] { new DnsRecord(GoogleTarget, ShieldPolicy.TypeAAAA, 60,
             new byte[] { 0x20, 0x01, 0x48, 0x60, 0x48, 0x02, 0x00, 0x32, 0, 0, 0, 0, 0, 0, 0, 0x78 }) } // 2001:4860:4802:32::78
-        : new[] { new DnsRecord(GoogleTarget, 1, 60, new byte[] { 216, 239, 38, 120 }) }; // 216.239.38.120
+        : new[] { new DnsRecord(GoogleTarget, ShieldPolicy.TypeA, 60, new byte[] { 216, 239, 38, 120 }) }; // 216.239.38.120
 }

@@ -69,7 +69,7 @@ public static class ShieldReplies
     public static byte[]? Sinkhole(System.ReadOnlySpan<byte> query, DnsQuestion q, bool overTcp)
     {
         var octets = q.QType == ShieldPolicy.TypeAAAA ? new byte[16] : new byte[4];
-        return DnsReplyBuilder.Reply(query, 0, new[] { new DnsRecord(q.Name, q.QType, ShieldPolicy.Ttl, octets) }, null, overTcp);
+        return DnsReplyBuilder.Reply(query, DnsReplyBuilder.RcodeNoError, new[] { new DnsRecord(q.Name, q.QType, ShieldPolicy.Ttl, octets) }, null, overTcp);
     }
 
     /// <summary>NODATA: NOERROR + empty answer + an SOA in authority (RFC 2308 s5).</summary>
@@ -77,15 +77,15 @@ public static class ShieldReplies
     {
         // Null when the fixed SOA names cannot be encoded; the caller then has no reply to send.
         var soa = Soa(q.Name);
-        return soa is null ? null : DnsReplyBuilder.Reply(query, 0, System.Array.Empty<DnsRecord>(), new[] { soa }, overTcp);
+        return soa is null ? null : DnsReplyBuilder.Reply(query, DnsReplyBuilder.RcodeNoError, System.Array.Empty<DnsRecord>(), new[] { soa }, overTcp);
     }
 
     /// <summary>NXDOMAIN with an SOA in authority.</summary>
     public static byte[]? NameError(System.ReadOnlySpan<byte> query, DnsQuestion q, bool overTcp)
     {
         var soa = Soa(q.Name);
-        // RCODE 3 is NXDOMAIN; the NODATA reply above uses 0, with the same empty answer and SOA.
-        return soa is null ? null : DnsReplyBuilder.Reply(query, 3, System.Array.Empty<DnsRecord>(), new[] { soa }, overTcp);
+        // The NODATA reply above differs only in its NOERROR code, with the same empty answer and SOA.
+        return soa is null ? null : DnsReplyBuilder.Reply(query, DnsReplyBuilder.RcodeNameError, System.Array.Empty<DnsRecord>(), new[] { soa }, overTcp);
     }
 
     /// <summary>Safe Search answer: a 60s CNAME to the engine target, followed by the supplied
@@ -100,7 +100,7 @@ public static class ShieldReplies
         // The records follow the CNAME, so a resolver reads the alias first and then the target's
         // addresses.
         answers.AddRange(records);
-        return DnsReplyBuilder.Reply(query, 0, answers, null, overTcp);
+        return DnsReplyBuilder.Reply(query, DnsReplyBuilder.RcodeNoError, answers, null, overTcp);
     }
 
     /// <summary>SOA record for <paramref name="owner"/> in the synthetic busted.invalid zone, with the

@@ -31,7 +31,7 @@ public sealed record BackendConfig(Uri BaseUrl, string Key, bool CountAlways, st
             new Uri("https://backend.example"),
             "YOUR_SUPABASE_PUBLISHABLE_KEY",
             false,
-            "https://updates.example/download/windows/manifest.json");
+            Updater.ManifestUrl);
     }
 }
 

@@ -258,9 +258,9 @@ public sealed class Resolver : BackgroundService
         if (await Forward(upstreamQuery, false, stop) is { } reply &&
             DnsReplyReader.Addresses(reply, q.QType) is { Count: > 0 } addresses)
             records = addresses.Select(a => new DnsRecord(
-                target, q.QType, Math.Clamp(a.Item1, 30u, 300u),
-                a.Item2, 1)).ToList();
-        records ??= target == "forcesafesearch.google.com"
+                target, q.QType, Math.Clamp(a.Ttl, 30u, 300u),
+                a.Address)).ToList();
+        records ??= target == SafeSearch.GoogleTarget
             ? SafeSearch.GoogleFallback(q.QType)
             : null;
         if (records is null)
