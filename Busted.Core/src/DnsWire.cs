@@ -162,24 +162,24 @@ public static partial class DnsReplyBuilder
             kept = keptAuth = 0;
         }
 
-        var r0 = new List<byte>(end + records.Count);
-        r0.Add(query[0]);
-        r0.Add(query[1]);
+        var packet = new List<byte>(end + records.Count);
+        packet.Add(query[0]);
+        packet.Add(query[1]);
         // Opcode (0x78) and RD (0x01) come from the query. QR 0x80 and TC 0x02 are set here, and
         // AA stays clear.
-        byte flags0 = (byte)(query[2] & 0b0111_1000);         // opcode
-        byte flags1 = (byte)(query[2] & 0b0000_0001);         // RD
-        r0.Add((byte)(0x80 | flags0 | (tc ? 0x02 : 0x00) | flags1));
+        byte opcode = (byte)(query[2] & 0b0111_1000);
+        byte recursionDesired = (byte)(query[2] & 0b0000_0001);
+        packet.Add((byte)(0x80 | opcode | (tc ? 0x02 : 0x00) | recursionDesired));
         // RA is set, and only the low four bits of rcode fit the header.
-        r0.Add((byte)(0x80 | (rcode & 0x0F)));
-        BigEndian.Add16(r0, 1);
-        BigEndian.Add16(r0, (ushort)kept);
-        BigEndian.Add16(r0, (ushort)keptAuth);
+        packet.Add((byte)(0x80 | (rcode & 0x0F)));
+        BigEndian.Add16(packet, 1);
+        BigEndian.Add16(packet, (ushort)kept);
+        BigEndian.Add16(packet, (ushort)keptAuth);
         // ARCOUNT is zero, so no OPT is returned.
-        BigEndian.Add16(r0, 0);
-        r0.AddRange(query.Slice(12, end - 12).ToArray());
-        r0.AddRange(records);
-        return r0.ToArray();
+        BigEndian.Add16(packet, 0);
+        packet.AddRange(query.Slice(12, end - 12).ToArray());
+        packet.AddRange(records);
+        return packet.ToArray();
     }
 
     /// <summary>

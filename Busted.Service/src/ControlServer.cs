@@ -197,17 +197,17 @@ public sealed class ControlServer(
     private static async Task<string> ReadLine(Stream stream, CancellationToken token)
     {
         var buffer = new List<byte>();
-        var one = new byte[256];
+        var chunk = new byte[256];
         // Requests are capped at about 8 KiB, checked per read, so the buffer can reach 8192 + 255
         // bytes before the loop stops.
         while (buffer.Count < 8192)
         {
-            var read = await stream.ReadAsync(one, token);
+            var read = await stream.ReadAsync(chunk, token);
             if (read == 0) break;
-            var hit = Array.IndexOf(one, (byte)0x0A, 0, read);
+            var hit = Array.IndexOf(chunk, (byte)0x0A, 0, read);
             // Bytes after the newline in the same read are dropped, which fits one request per
             // connection.
-            buffer.AddRange(one.Take(hit >= 0 ? hit : read));
+            buffer.AddRange(chunk.Take(hit >= 0 ? hit : read));
             if (hit >= 0) break;
         }
         return Encoding.UTF8.GetString(buffer.ToArray());

@@ -47,12 +47,12 @@ public sealed class NetworkGuard
 
         foreach (var nic in Candidates())
         {
-            var sid = nic.Id;
-            var saved = state.Adapters.FirstOrDefault(a => a.Id == sid);
+            var id = nic.Id;
+            var saved = state.Adapters.FirstOrDefault(a => a.Id == id);
             if (saved is null)
             {
-                var originalV4 = Native.GetNameServers(sid, ipv6: false) ?? "";
-                var originalV6 = Native.GetNameServers(sid, ipv6: true) ?? "";
+                var originalV4 = Native.GetNameServers(id, ipv6: false) ?? "";
+                var originalV6 = Native.GetNameServers(id, ipv6: true) ?? "";
 
                 // IPv6 is only managed when the adapter already has a non-site-local IPv6 server
                 // and a v6 listen address is configured; restore touches IPv6 only under the same
@@ -60,7 +60,7 @@ public sealed class NetworkGuard
                 var managesV6 = nic.GetIPProperties().DnsAddresses
                     .Any(a => a.AddressFamily == AddressFamily.InterNetworkV6 && !a.IsIPv6SiteLocal) && v6 is not null;
 
-                saved = new AdapterState(sid, nic.Name, originalV4, originalV6, managesV6);
+                saved = new AdapterState(id, nic.Name, originalV4, originalV6, managesV6);
                 state.Adapters.Add(saved);
                 // Saving per adapter before the set means a crash mid-loop still leaves the
                 // original servers on disk; a restart then finds the entry and never overwrites
@@ -70,13 +70,13 @@ public sealed class NetworkGuard
 
             // Setting only on difference keeps repeated Apply calls from rewriting unchanged
             // settings.
-            if (Native.GetNameServers(sid, ipv6: false) != v4)
+            if (Native.GetNameServers(id, ipv6: false) != v4)
             {
-                Native.SetNameServers(sid, ipv6: false, v4);
+                Native.SetNameServers(id, ipv6: false, v4);
             }
-            if (saved.ManageV6 && v6 is not null && Native.GetNameServers(sid, ipv6: true) != v6)
+            if (saved.ManageV6 && v6 is not null && Native.GetNameServers(id, ipv6: true) != v6)
             {
-                Native.SetNameServers(sid, ipv6: true, v6);
+                Native.SetNameServers(id, ipv6: true, v6);
             }
         }
 

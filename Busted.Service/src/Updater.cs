@@ -116,23 +116,23 @@ public sealed class Updater(BackendConfig config, ILogger<Updater> log) : Backgr
     // The manifest's signature: any of our keys, the same text on both sides.
     public static bool Verify(string version, string sha256, long size, string signature)
     {
-        byte[] key;
-        try { key = Convert.FromBase64String(signature); } catch (FormatException) { return false; }
+        byte[] signatureBytes;
+        try { signatureBytes = Convert.FromBase64String(signature); } catch (FormatException) { return false; }
         // An Ed25519 signature is 64 bytes, and each public key below must be 32.
-        if (key.Length != 64) return false;
+        if (signatureBytes.Length != 64) return false;
         // Must be byte-for-byte the text the server signed, including the trailing newline. Any
         // change to SignedText breaks every existing signature.
         byte[] text = Encoding.UTF8.GetBytes(SignedText(version, sha256, size));
-        foreach (var our in PublicKeys)
+        foreach (var encodedKey in PublicKeys)
         {
-            byte[] salt;
+            byte[] publicKey;
             // A malformed entry in PublicKeys is skipped so the others can still verify.
-            try { salt = Convert.FromBase64String(our); } catch (FormatException) { continue; }
-            if (salt.Length != 32) continue;
+            try { publicKey = Convert.FromBase64String(encodedKey); } catch (FormatException) { continue; }
+            if (publicKey.Length != 32) continue;
             var verifier = new Ed25519Signer();
-            verifier.Init(false, new Ed25519PublicKeyParameters(salt, 0));
+            verifier.Init(false, new Ed25519PublicKeyParameters(publicKey, 0));
             verifier.BlockUpdate(text, 0, text.Length);
-            if (verifier.VerifySignature(key)) return true;
+            if (verifier.VerifySignature(signatureBytes)) return true;
         }
         return false;
     }
