@@ -115,8 +115,8 @@ public sealed class VisitConfirmer
         // 700.
         var waiting = _pending.Where(p => now - p.Value >= FollowUpAfter).ToDictionary(p => p.Key, p => p.Value);
         KeyValuePair<string, double>? confirmed = null;
-        if (preferred != null && waiting.TryGetValue(preferred, out double p1))
-            confirmed = new KeyValuePair<string, double>(preferred, p1);
+        if (preferred != null && waiting.TryGetValue(preferred, out double pendingAt))
+            confirmed = new KeyValuePair<string, double>(preferred, pendingAt);
         else
         {
             // Without the preferred site, the newest eligible site wins; on equal times the

@@ -55,11 +55,11 @@ public sealed class BackendApi : IDisposable
     {
         // The path is rooted, so any path in BaseUrl is replaced by /functions/v1/ plus the
         // function name.
-        using var http = new HttpRequestMessage(HttpMethod.Post, new Uri(_config.BaseUrl, "/functions/v1/" + function))
+        using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(_config.BaseUrl, "/functions/v1/" + function))
         { Content = new StringContent(BackendAuth.ForBody(body, _config.Key, _config.CountAlways).ToJsonString()) };
-        http.Headers.TryAddWithoutValidation("apikey", _config.Key);
+        request.Headers.TryAddWithoutValidation("apikey", _config.Key);
 
-        using var response = await _http.SendAsync(http, token);
+        using var response = await _http.SendAsync(request, token);
         var text = await response.Content.ReadAsStringAsync(token);
         JsonNode? json;
         // An empty or non-JSON body fails whatever the HTTP status is. A network error or timeout

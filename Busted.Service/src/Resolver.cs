@@ -277,7 +277,7 @@ public sealed class Resolver : BackgroundService
         var packet = new List<byte>
         {
             (byte)(id >> 8), (byte)id,
-            (byte)0x01, 0x00,                 // RD
+            0x01, 0x00,                       // RD
             0x00, 0x01, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00,
         };
         packet.AddRange(DnsReplyBuilder.Encode(name) ??
